@@ -16,7 +16,7 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using System.Windows.Effects;
+using System.Windows.Media.Effects;
 using System.Windows.Input;
 using System.Windows.Markup;
 using System.Windows.Media;
@@ -170,6 +170,7 @@ namespace CosmicSetupUI
             ResizeMode = ResizeMode.NoResize;
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
             ShowInTaskbar = true;
+            Icon = LoadEmbeddedLogo();
 
             // Order matters here: SwitchStage writes into _stageContainer, which BuildChrome
             // creates.
