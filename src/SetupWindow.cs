@@ -1169,13 +1169,17 @@ namespace CosmicSetupUI
                         CreateNoWindow = true
                     }))
                     {
+                        // As with the install, a non-zero exit code becomes an exception whose
+                        // message includes the code.
                         if (process == null) throw new InvalidOperationException("无法启动卸载引擎。");
                         process.WaitForExit();
+                        if (process.ExitCode != 0)
+                            throw new InvalidOperationException("卸载过程返回异常退出码：" + process.ExitCode);
                     }
 
-                    // After the uninstaller exits, this polls every 250 ms, for at most 60 s,
-                    // until the app executable is gone. The loop ends on whichever comes first,
-                    // and success is reported in both cases.
+                    // After the uninstaller exits with 0, this polls every 250 ms, for at most
+                    // 60 s, until the app executable is gone. The loop ends on whichever comes
+                    // first, and success is reported in both cases.
                     string appExe = Path.Combine(installDir, "Cosmic Bots.exe");
                     var until = DateTime.UtcNow.AddSeconds(60);
                     while (File.Exists(appExe) && DateTime.UtcNow < until)
