@@ -2,9 +2,6 @@
  * Declares two internal enums that code in this assembly can use to track the setup's mode and
  * screen.
  */
-using System;
-using System.Windows.Forms;
-
 namespace CosmicSetupUI
 {
     internal enum UiMode { Install, Uninstall }

@@ -6,12 +6,6 @@
  * to any path that lacks it.
  */
 using System;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Media;
-using WpfColor = System.Windows.Media.Color;
-using WpfBrush = System.Windows.Media.Brush;
-using System.Windows.Media.Animation;
 
 namespace CosmicSetupUI
 {
