@@ -216,7 +216,7 @@ namespace CosmicSetupUI
 
             // An opaque backdrop the size of the window. Without it, the 18 px shadow band and the
             // rounded corners would come out see-through in the 32-bit PNG.
-            var chrome = new Border
+            var backdrop = new Border
             {
                 Width = CardW + 36,
                 Height = CardH + 36,
@@ -227,17 +227,17 @@ namespace CosmicSetupUI
             // throw.
             var content = (UIElement)win.Content;
             win.Content = null;
-            chrome.Child = content;
+            backdrop.Child = content;
             // The window is never shown, so layout is forced by hand. Measure, Arrange and
             // UpdateLayout give every element its size and position before the bitmap is rendered.
-            chrome.Measure(new Size(chrome.Width, chrome.Height));
-            chrome.Arrange(new Rect(0, 0, chrome.Width, chrome.Height));
-            chrome.UpdateLayout();
+            backdrop.Measure(new Size(backdrop.Width, backdrop.Height));
+            backdrop.Arrange(new Rect(0, 0, backdrop.Width, backdrop.Height));
+            backdrop.UpdateLayout();
 
             // At 96 DPI one device-independent unit equals one pixel, so the image is exactly 636
             // x 528 px.
-            var bmp = new RenderTargetBitmap((int)chrome.Width, (int)chrome.Height, 96, 96, PixelFormats.Pbgra32);
-            bmp.Render(chrome);
+            var bmp = new RenderTargetBitmap((int)backdrop.Width, (int)backdrop.Height, 96, 96, PixelFormats.Pbgra32);
+            bmp.Render(backdrop);
 
             var encoder = new PngBitmapEncoder();
             encoder.Frames.Add(BitmapFrame.Create(bmp));
@@ -348,9 +348,9 @@ namespace CosmicSetupUI
             Grid.SetRow(header, 0);
             contentGrid.Children.Add(header);
 
-            var mascotCenter = BuildOrbitalCenterpiece();
-            Grid.SetRow(mascotCenter, 1);
-            contentGrid.Children.Add(mascotCenter);
+            var centerpiece = BuildOrbitalCenterpiece();
+            Grid.SetRow(centerpiece, 1);
+            contentGrid.Children.Add(centerpiece);
 
             _stageContainer = new Border
             {
@@ -428,10 +428,10 @@ namespace CosmicSetupUI
             };
             foreach (var star in stars)
             {
-                var d = new Ellipse { Width = star[2], Height = star[2], Fill = new SolidColorBrush(Color.FromArgb(145, 224, 231, 255)) };
-                Canvas.SetLeft(d, star[0]);
-                Canvas.SetTop(d, star[1]);
-                canvas.Children.Add(d);
+                var starDot = new Ellipse { Width = star[2], Height = star[2], Fill = new SolidColorBrush(Color.FromArgb(145, 224, 231, 255)) };
+                Canvas.SetLeft(starDot, star[0]);
+                Canvas.SetTop(starDot, star[1]);
+                canvas.Children.Add(starDot);
             }
             return canvas;
         }
@@ -776,10 +776,10 @@ namespace CosmicSetupUI
             actions.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             actions.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
-            var laterBtn = MakeGhostButton("取消卸载", 12.5);
-            laterBtn.Height = 42;
-            laterBtn.MinWidth = 116;
-            laterBtn.Click += (_, __) => Close();
+            var cancelBtn = MakeGhostButton("取消卸载", 12.5);
+            cancelBtn.Height = 42;
+            cancelBtn.MinWidth = 116;
+            cancelBtn.Click += (_, __) => Close();
 
             var confirmBtn = MakePrimaryButton("确认卸载", true);
             confirmBtn.HorizontalAlignment = HorizontalAlignment.Right;
@@ -787,9 +787,9 @@ namespace CosmicSetupUI
             confirmBtn.MinWidth = 200;
             confirmBtn.Click += (_, __) => BeginUninstallExecution();
 
-            Grid.SetColumn(laterBtn, 0);
+            Grid.SetColumn(cancelBtn, 0);
             Grid.SetColumn(confirmBtn, 1);
-            actions.Children.Add(laterBtn);
+            actions.Children.Add(cancelBtn);
             actions.Children.Add(confirmBtn);
 
             panel.Children.Add(heading);
@@ -1025,7 +1025,7 @@ namespace CosmicSetupUI
 
             var actions = new Grid();
             actions.HorizontalAlignment = HorizontalAlignment.Center;
-            var backBtn = new StackPanel { Orientation = Orientation.Horizontal };
+            var buttonRow = new StackPanel { Orientation = Orientation.Horizontal };
             var exitBtn = MakeGhostButton("关闭", 12.5);
             exitBtn.Padding = new Thickness(20, 10, 20, 10);
             exitBtn.Margin = new Thickness(0, 0, 12, 0);
@@ -1038,9 +1038,9 @@ namespace CosmicSetupUI
             // again is allowed.
             tryAgainBtn.Click += (_, __) => SwitchStage(UiStage.Welcome, animate: true);
 
-            backBtn.Children.Add(exitBtn);
-            backBtn.Children.Add(tryAgainBtn);
-            actions.Children.Add(backBtn);
+            buttonRow.Children.Add(exitBtn);
+            buttonRow.Children.Add(tryAgainBtn);
+            actions.Children.Add(buttonRow);
 
             panel.Children.Add(heading);
             panel.Children.Add(desc);
