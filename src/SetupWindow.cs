@@ -411,7 +411,7 @@ namespace CosmicSetupUI
 
             var cornerBlob = new Ellipse { Width = 260, Height = 260 };
             var cornerGrad = new RadialGradientBrush();
-            var cornerHue = _mode == UiMode.Uninstall ? ColorFromHex("#818CF8") : ColorFromHex("#818CF8");
+            var cornerHue = ColorFromHex("#818CF8");
             cornerGrad.GradientStops.Add(new GradientStop(Color.FromArgb(36, cornerHue.R, cornerHue.G, cornerHue.B), 0.0));
             cornerGrad.GradientStops.Add(new GradientStop(Color.FromArgb(0, cornerHue.R, cornerHue.G, cornerHue.B), 1.0));
             cornerBlob.Fill = cornerGrad;
@@ -863,7 +863,7 @@ namespace CosmicSetupUI
                     {
                         new GradientStop(_mode == UiMode.Uninstall ? ColorFromHex("#E11D48") : ColorFromHex("#6366F1"), 0),
                         new GradientStop(_mode == UiMode.Uninstall ? ColorFromHex("#FB7185") : ColorFromHex("#818CF8"), 0.55),
-                        new GradientStop(_mode == UiMode.Uninstall ? ColorFromHex("#818CF8") : ColorFromHex("#818CF8"), 1)
+                        new GradientStop(ColorFromHex("#818CF8"), 1)
                     }
                 }
             };
@@ -1691,8 +1691,7 @@ namespace CosmicSetupUI
         /// </summary>
         private static Color ColorFromHex(string hex)
         {
-            var converted = ColorConverter.ConvertFromString(hex);
-            return (Color)converted;
+            return (Color)ColorConverter.ConvertFromString(hex);
         }
     }
 }
